@@ -81,7 +81,7 @@ namespace BepInEx.Bootstrap
 namespace BepInEx.Logging
 {
     [Flags]
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Info = 16, Debug = 32 }
 
     public interface ILogListener : IDisposable
     {
@@ -115,7 +115,6 @@ namespace BepInEx.Logging
         }
         public void LogInfo(object data) { Log(LogLevel.Info, data); }
         public void LogWarning(object data) { Log(LogLevel.Warning, data); }
-        public void LogError(object data) { Log(LogLevel.Error, data); }
     }
 }
 
