@@ -161,11 +161,12 @@ namespace CUCheats
             string[] lines = text.Replace("\r", "").Split('\n');
             lock (gate)
             {
-                // Only a single line identical to the previous single line is skipped. A
-                // multi-line block clears lastText, so blocks are never skipped and the line after
-                // a block always prints.
-                if (lines.Length == 1 && text == lastText) return; // the same line repeated
-                lastText = lines.Length == 1 ? text : null;
+                // Only a single line identical to the previous single line, under the same tag, is
+                // skipped. A multi-line block clears lastText, so blocks are never skipped and the
+                // line after a block always prints.
+                string key = tag + "\n" + text;
+                if (lines.Length == 1 && key == lastText) return; // the same line repeated
+                lastText = lines.Length == 1 ? key : null;
                 for (int i = 0; i < lines.Length; i++)
                 {
                     // Text ending in a newline would leave an empty last line, which is skipped.
@@ -246,15 +247,18 @@ namespace CUCheats
             // queue it still has to drain. The closing line above is queued while open is still
             // true.
             lock (gate) { open = false; Monitor.PulseAll(gate); }
-            // Waits at most 2 seconds. The writer rereads file for every line, so once file is
-            // null it stops writing to it.
-            if (writer != null) writer.Join(2000); // let the queue drain so the file keeps every line
+            // Waits at most 2 seconds. The writer rereads file for every line, so file is set to
+            // null before it is closed, and the writer stops writing to it. A writer still stuck on
+            // the console after the wait may yet use con, so con is then left to it, not flushed
+            // or closed here.
+            bool ended = writer == null || writer.Join(2000); // let the queue drain so the file keeps every line
             writer = null;
-            try { if (file != null) file.Close(); } catch (Exception) { }
+            StreamWriter f = file;
             file = null;
+            try { if (f != null) f.Close(); } catch (Exception) { }
             // 7 is the default light gray on black. It is restored so the window isn't left in the
             // last line's colour.
-            try { if (con != null) { con.Flush(); SetConsoleTextAttribute(conHandle, 7); con.Close(); } }
+            try { if (con != null && ended) { con.Flush(); SetConsoleTextAttribute(conHandle, 7); con.Close(); } }
             catch (Exception) { }
             con = null; conHandle = IntPtr.Zero;
             try { if (created) FreeConsole(); } catch (Exception) { }
