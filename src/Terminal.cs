@@ -121,10 +121,10 @@ namespace CUCheats
                 case LogType.Assert: c = ConsoleColor.Red; break;
                 default: c = ConsoleColor.White; break;
             }
-            string extra = msg ?? "null";
+            string text = msg ?? "null";
             if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert)
-                if (!string.IsNullOrEmpty(stack)) extra += "\n" + stack.TrimEnd();
-            Line(c, "UNITY:" + type, extra);
+                if (!string.IsNullOrEmpty(stack)) text += "\n" + stack.TrimEnd();
+            Line(c, "UNITY:" + type, text);
         }
 
         // Maps the hex colours used for log lines onto console colours. Anything else is gray.
@@ -336,12 +336,12 @@ namespace CUCheats
             ConsoleColor hc = ConsoleColor.Cyan;
             Line(hc, "TERMINAL", "CU Cheats 1.9.1 terminal. Everything the game, BepInEx and the mods log shows here.");
             Line(ConsoleColor.DarkGray, "TERMINAL", "Copy saved to " + FilePath + ". Turn this window off in the F10 menu (ADVANCED). The X button is disabled because closing a console window kills the game.");
-            var info = typeof(Paths).Assembly.GetName();
+            var bepInEx = typeof(Paths).Assembly.GetName();
             var harmony = typeof(Harmony).Assembly.GetName();
             var sb = new StringBuilder();
             sb.Append("Game ").Append(Application.productName).Append(' ').Append(Application.version)
               .Append(" | Unity ").Append(Application.unityVersion)
-              .Append(" | BepInEx ").Append(info.Version).Append(" | Harmony ").Append(harmony.Version).Append('\n');
+              .Append(" | BepInEx ").Append(bepInEx.Version).Append(" | Harmony ").Append(harmony.Version).Append('\n');
             sb.Append("OS ").Append(SystemInfo.operatingSystem).Append(" | ").Append(SystemInfo.systemMemorySize).Append(" MB RAM\n");
             sb.Append("CPU ").Append(SystemInfo.processorType).Append(" (").Append(SystemInfo.processorCount).Append(" threads)\n");
             sb.Append("GPU ").Append(SystemInfo.graphicsDeviceName).Append(" (").Append(SystemInfo.graphicsMemorySize)
@@ -563,10 +563,10 @@ namespace CUCheats
             if (b.alive != wAlive) { wAlive = b.alive; Line(wAlive ? ec : ConsoleColor.Red, "EVENT", wAlive ? "Player is alive again" : "PLAYER DIED"); }
             if (b.conscious != wConscious) { wConscious = b.conscious; Line(ec, "EVENT", wConscious ? "Player woke up / regained consciousness" : "Player lost consciousness"); }
             if (b.sleeping != wSleeping) { wSleeping = b.sleeping; Line(ec, "EVENT", wSleeping ? "Player fell asleep" : "Player stopped sleeping"); }
-            string hh = Held(b);
+            string held = Held(b);
             // Item ids compare by value. "nothing" stands for an empty hand and "?" for a failed
             // lookup.
-            if (hh != wHeld) { Line(ec, "EVENT", "Holding: " + wHeld + " -> " + hh); wHeld = hh; }
+            if (held != wHeld) { Line(ec, "EVENT", "Holding: " + wHeld + " -> " + held); wHeld = held; }
 
             Limb[] limbs = b.limbs;
             if (limbs == null) return;
