@@ -172,8 +172,7 @@ namespace CUCheats
                     // Text ending in a newline would leave an empty last line, which is skipped.
                     // An empty single line (i == 0) still prints its header.
                     if (i > 0 && i == lines.Length - 1 && lines[i].Length == 0) continue;
-                    var e = new Entry { Color = color, Text = (i == 0 ? prefix : pad) + lines[i] };
-                    queue.Enqueue(e);
+                    queue.Enqueue(new Entry { Color = color, Text = (i == 0 ? prefix : pad) + lines[i] });
                 }
                 // The oldest lines go first. The writer reports the count and resets it under this
                 // same lock.
@@ -358,7 +357,6 @@ namespace CUCheats
 
         static void Inventory()
         {
-            ConsoleColor hc = ConsoleColor.Cyan;
             var sb = new StringBuilder();
             foreach (var kv in Chainloader.PluginInfos)
             {
@@ -370,7 +368,7 @@ namespace CUCheats
                   .Append("  [").Append(pi.Metadata.GUID).Append("]  ").Append(loc).Append('\n');
             }
             // The count covers every entry, including any skipped above for missing metadata.
-            Block(hc, "PLUGINS", Chainloader.PluginInfos.Count + " loaded:\n" + sb);
+            Block(ConsoleColor.Cyan, "PLUGINS", Chainloader.PluginInfos.Count + " loaded:\n" + sb);
 
             sb.Length = 0;
             int n = 0;
